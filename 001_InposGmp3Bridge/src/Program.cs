@@ -199,7 +199,7 @@ namespace InposGmp3Bridge
             {
                 // Health answers any HTTP method and never touches the device.
                 var path = ctx.Request.Url.AbsolutePath.ToLowerInvariant();
-                if (path.EndsWith("/health"))
+                if (path.TrimEnd('/').EndsWith("/health"))
                 {
                     Reply(ctx, "{\"ok\":true,\"sicil\":\"" + _sicil + "\"}");
                     return;
