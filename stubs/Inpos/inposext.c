@@ -195,9 +195,8 @@ int inposext_current_z(uint32_t timeout, uint32_t *no)
 
 static int report(const char *type)
 {
-    int err = need(S_UNKNOWN);
+    int err = need(S_IDLE);
     if (err != E_SUCCESS) return err;
-    if (state != S_IDLE && state != S_NEED_Z) return fail(E_INVALID_STATE, "rapor için cihaz ana ekranda olmalı");
     fprintf(stderr, "---- %s RAPORU  Z NO: %u  SON FİŞ: %u ----\n  %u fiş\n", type, z_no, slip_no, z_count);
     money("TOPLAM", z_total);
     return E_SUCCESS;
@@ -212,7 +211,6 @@ int inposext_z_report(void)
     z_no++;
     z_count = 0;
     z_total = 0;
-    state = S_IDLE;
     return E_SUCCESS;
 }
 
