@@ -40,6 +40,10 @@ static int need(int st)
     return E_SUCCESS;
 }
 
+static int undefined_section(uint8_t no) { return no >= sizeof sections / sizeof *sections || !sections[no]; }
+
+static int bad_pay_type(int type) { return type < PAY_CASH || type > PAY_OTHER; }
+
 static void drop_sale(void)
 {
     nlines = 0;
@@ -114,7 +118,7 @@ int inposext_add_sale_item(uint32_t timeout, const uint8_t *item, totals_t *out)
     memcpy(l.name, item + 24, 96);
     l.name[96] = 0;
     l.section = item[121];
-    if (l.section >= sizeof sections / sizeof *sections || !sections[l.section]) return fail(E_UNDEFINED_SECTION, "kısım tanımlı değil");
+    if (undefined_section(l.section)) return fail(E_UNDEFINED_SECTION, "kısım tanımlı değil");
     uint64_t gross = (l.price * l.mult + 500) / 1000;
     if (l.mult == 0 || l.discount > gross || nlines == 256) return fail(E_INVALID_PARAMETER, "kalem geçersiz (adet, indirim ya da kalem sayısı)");
     l.amount = gross - l.discount;
@@ -130,7 +134,7 @@ int inposext_section_data(uint32_t timeout, uint8_t *item)
     int err = need(S_UNKNOWN);
     if (err != E_SUCCESS) return err;
     uint8_t no = item[121];
-    if (no >= sizeof sections / sizeof *sections || !sections[no]) return fail(E_UNDEFINED_SECTION, "kısım tanımlı değil");
+    if (undefined_section(no)) return fail(E_UNDEFINED_SECTION, "kısım tanımlı değil");
     memset(item, 0, 121);
     memset(item + 124, 0, 4); /* price 0, unit piece */
     strcpy((char *)item + 24, sections[no]);
@@ -141,7 +145,7 @@ int inposext_add_payment(int type, uint64_t amount)
 {
     int err = need(S_SALE_BEGIN);
     if (err != E_SUCCESS) return err;
-    if (type < PAY_CASH || type > PAY_OTHER || amount == 0 || amount > totals.amountToPay)
+    if (bad_pay_type(type) || amount == 0 || amount > totals.amountToPay)
         return fail(E_INVALID_PARAMETER, "ödeme geçersiz ya da ödenecek tutardan büyük");
     paid[type] += amount;
     totals.amountToPay -= amount;
@@ -154,7 +158,7 @@ int inposext_end_sale(int type)
     int err = need(S_SALE_BEGIN);
     if (err != E_SUCCESS) return err;
     if (nlines == 0) return fail(E_INVALID_STATE, "satışta kalem yok");
-    if (type < PAY_CASH || type > PAY_OTHER) return fail(E_INVALID_PARAMETER, "ödeme türü geçersiz");
+    if (bad_pay_type(type)) return fail(E_INVALID_PARAMETER, "ödeme türü geçersiz");
     paid[type] += totals.amountToPay;
     slip_no++;
     fprintf(stderr, "---- FİŞ NO: %u  Z NO: %u  (%s) ----\n", slip_no, z_no, sicil);
