@@ -204,6 +204,15 @@ namespace InposGmp3Bridge
                     Reply(ctx, "{\"ok\":true,\"sicil\":\"" + _sicil + "\"}");
                     return;
                 }
+                // A browser names the page that sent the request: only pages served on this
+                // machine, such as the till's own, may reach the register.
+                var origin = ctx.Request.Headers["Origin"];
+                Uri from;
+                if (origin != null && !(Uri.TryCreate(origin, UriKind.Absolute, out from) && from.IsLoopback))
+                {
+                    Reply(ctx, "{\"ok\":false,\"error\":\"Bu sayfadan gelen istek kabul edilmiyor\"}");
+                    return;
+                }
                 if (path.TrimEnd('/').EndsWith("/sections"))
                 {
                     string sres;
@@ -357,10 +366,11 @@ namespace InposGmp3Bridge
                     string name = (it.ContainsKey("name") ? (it["name"] ?? "") : "ÜRÜN").ToString();
                     ulong price = Kurus(DecOf(it, "price"));
                     ulong iskKurus = 0;
-                    // Quantity is carried as thousandths, so qty 2.5 gives mult 2500. A missing,
-                    // zero or unparseable qty reads as 0 and is raised to 1, which the device sees
-                    // as 0.001 of a unit.
-                    long mult = Math.Max(1, (long)Math.Round(DecOf(it, "qty") * 1000));
+                    // Quantity is carried as thousandths, so qty 2.5 gives mult 2500. A missing qty
+                    // is one unit; a zero or unparseable qty reads as 0 and is raised to 1, which
+                    // the device sees as 0.001 of a unit.
+                    decimal qty = it.ContainsKey("qty") && it["qty"] != null ? DecOf(it, "qty") : 1;
+                    long mult = Math.Max(1, (long)Math.Round(qty * 1000));
                     if (it.ContainsKey("net") && it["net"] != null)
                     {
                         ulong net = Kurus(DecOf(it, "net"));
@@ -405,7 +415,7 @@ namespace InposGmp3Bridge
                                 // one unit at the net amount and the quantity moves into the name.
                                 // For example, net 1000 and qty 3 become "3x NAME" at price 1000
                                 // with mult 1000.
-                                name = DecOf(it, "qty").ToString("0.###", CultureInfo.InvariantCulture) + "x " + name;
+                                name = qty.ToString("0.###", CultureInfo.InvariantCulture) + "x " + name;
                                 price = net;
                                 mult = 1000;
                             }

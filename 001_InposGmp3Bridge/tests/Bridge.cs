@@ -50,7 +50,13 @@ public sealed class Bridge : IDisposable
 
     public JsonElement Get(string path) => Answer(Http.GetAsync($"http://127.0.0.1:{_port}{path}"));
 
-    public JsonElement Post(string path, string body) => Answer(Http.PostAsync($"http://127.0.0.1:{_port}{path}", new StringContent(body, Encoding.UTF8, "application/json")));
+    /// <summary>A POST as a program sends it, or as a browser page at <paramref name="origin"/> does.</summary>
+    public JsonElement Post(string path, string body, string? origin = null)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{_port}{path}") { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+        if (origin is not null) request.Headers.Add("Origin", origin);
+        return Answer(Http.SendAsync(request));
+    }
 
     static JsonElement Answer(Task<HttpResponseMessage> response) =>
         JsonDocument.Parse(response.Result.Content.ReadAsStringAsync().Result).RootElement;

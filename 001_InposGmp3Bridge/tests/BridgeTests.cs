@@ -37,7 +37,7 @@ public class BridgeTests(Bridge bridge) : IClassFixture<Bridge>
     public void CashSale_PrintsItsLinesInTheVatSections_AndTheNextReceiptNumberRises()
     {
         int from = bridge.PrintedLength;
-        var first = Sale("""{"items":[{"name":"ELMA","price":12.5,"qty":2,"vat":10},{"name":"Deterjan","price":"30,00","qty":1,"vat":20},{"name":"Tuz","price":5,"qty":1,"vat":8}],"method":"nakit","total":60}""");
+        var first = Sale("""{"items":[{"name":"ELMA","price":12.5,"qty":2,"vat":10},{"name":"Deterjan","price":"30,00","qty":1,"vat":20},{"name":"Tuz","price":5,"qty":1,"vat":8},{"name":"Ekmek","price":10,"vat":1}],"method":"nakit","total":70}""");
         Assert.Equal("Fiş cihazdan çıktı (TimPOS)", Str(first, "message"));
         var printed = bridge.PrintedSince(from, "NAKİT");
         Assert.Contains($"FİŞ NO: {Str(first, "receipt_no")}  Z NO: {Str(first, "z_no")}", printed);
@@ -45,7 +45,9 @@ public class BridgeTests(Bridge bridge) : IClassFixture<Bridge>
         Assert.Contains("Deterjan  1,000 x  kısım GENEL %20", printed);
         // No section is named for 8 %, so the first section takes it.
         Assert.Contains("Tuz  1,000 x  kısım GIDA %1", printed);
-        Assert.Matches(@"TOPLAM +60,00", printed);
+        // A line without a quantity is one unit.
+        Assert.Contains("Ekmek  1,000 x  kısım GIDA %1", printed);
+        Assert.Matches(@"TOPLAM +70,00", printed);
         var next = Sale("""{"items":[{"name":"ELMA","price":1,"qty":1,"section":1}]}""");
         Assert.Equal(int.Parse(Str(first, "receipt_no")) + 1, int.Parse(Str(next, "receipt_no")));
     }
@@ -108,6 +110,16 @@ public class BridgeTests(Bridge bridge) : IClassFixture<Bridge>
         Assert.Equal(int.Parse(Str(before, "z_no")) + 1, int.Parse(Str(after, "z_no")));
         var refused = bridge.Post("/report", """{"type":"Y"}""");
         Assert.Equal("Rapor türü X ya da Z olmalı", Str(refused, "error"));
+    }
+
+    [Fact]
+    public void PostFromAForeignPage_IsRefused_AndTheTillsOwnPageIsServed()
+    {
+        int from = bridge.PrintedLength;
+        Assert.Equal("Bu sayfadan gelen istek kabul edilmiyor", Str(bridge.Post("/report", """{"type":"Z"}""", "https://example.com"), "error"));
+        Assert.Equal("Bu sayfadan gelen istek kabul edilmiyor", Str(bridge.Post("/receipt", """{"items":[{"name":"Su","price":5,"qty":1,"section":1}]}""", "null"), "error"));
+        Assert.Equal(from, bridge.PrintedLength);
+        Assert.True(bridge.Post("/report", """{"type":"X"}""", "http://127.0.0.1:8090").GetProperty("ok").GetBoolean());
     }
 
     [Fact]
