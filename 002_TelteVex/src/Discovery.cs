@@ -30,6 +30,7 @@ public static class Discovery
             Program.Log($"ağda bulunma açılamadı (UDP {Port}): {e.Message} — terminaller kasayı IP ile bağlanabilir");
             // Clearing Udp lets a later Start call try again; while a socket exists, repeated
             // calls return at once.
+            Udp?.Dispose();
             Udp = null;
         }
     }

@@ -65,7 +65,8 @@ public static class Scale
                     outp.Add(hx);
                     i += 2;
                     break;
-                default: outp.Add((byte)'\\'); break;
+                // Any other escape keeps its backslash, and the next character is read as usual.
+                default: outp.Add(src[i++]); continue;
             }
             i += 2;
         }
@@ -75,9 +76,9 @@ public static class Scale
     /// <summary>Gelen baytlardaki son ondalıklı sayıyı ağırlık olarak döner.</summary>
     public static string? ParseWeight(byte[] buf)
     {
-        // Only tab, space and printable ASCII are kept; other bytes vanish, so the digits on
-        // either side of them join.
-        var t = new string(buf.Where(c => c is >= 33 and <= 126 or 32 or 9).Select(c => (char)c).ToArray());   // yalnız yazdırılabilir karakterler
+        // Only tab, space, line breaks and printable ASCII are kept; other bytes vanish, so the
+        // digits on either side of them join.
+        var t = new string(buf.Where(c => c is >= 33 and <= 126 or 32 or 9 or 10 or 13).Select(c => (char)c).ToArray());   // yalnız yazdırılabilir karakterler ve satır sonları
         string? last = null;
         // Letters and spaces split tokens; digits, '.', ',', '-' and '+' stay together.
         foreach (var tok in t.Split(c => !char.IsAsciiDigit(c) && c is not ('.' or ',' or '-' or '+')))
@@ -86,9 +87,9 @@ public static class Scale
             if (d.Length == 0) continue;
             // So "12" is ignored but "12.0" is accepted.
             if (!(d.Contains('.') || d.Contains(','))) continue;   // ondalık ayırıcısı olmayan sayılar ağırlık sayılmaz
-            // A comma is a decimal point here: "1,250" reads as 1.250, not 1250. Signs are
-            // stripped above, so results are never negative.
-            var clean = d.Replace(',', '.');
+            // A comma is a decimal point here: "1,250" reads as 1.250, not 1250. A leading minus
+            // is kept, so a negative net weight after taring stays negative.
+            var clean = (tok.StartsWith('-') ? "-" : "") + d.Replace(',', '.');
             // The last valid token wins: "0.500kg\r\n0.520kg" gives "0.520".
             if (double.TryParse(clean, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) last = clean;
         }

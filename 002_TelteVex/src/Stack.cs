@@ -425,6 +425,7 @@ public static class Stack
         // Restarts only when the sicil changed or the bridge exited.
         if (running && desired == BridgeSicil) return;
         if (running) { try { Bridge!.Kill(true); } catch { } Program.Log(desired == "" ? "yazarkasa köprüsü kapatıldı (kasaya kablolu cihaz atanmamış)" : $"yazarkasa köprüsü yeniden başlıyor (sicil {BridgeSicil} → {desired})"); }
+        if (Bridge != null) { lock (Owned) Owned.Remove(Bridge); Bridge.Dispose(); }
         Bridge = null;
         BridgeSicil = desired;
         if (desired == "") return;

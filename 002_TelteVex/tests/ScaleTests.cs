@@ -69,7 +69,8 @@ public sealed class ScaleTests : IDisposable
 
     [Theory]
     [InlineData("0.500kg\r\n0.520kg\r\n", "0.520")]
-    [InlineData("\u0002 -1,250 kg\u0003", "1.250")]
+    [InlineData("1.250\r\n1.260\r\n", "1.260")]
+    [InlineData("\u0002 -1,250 kg\u0003", "-1.250")]
     [InlineData("N 12 kg", null)]
     [InlineData("", null)]
     public void ParseWeight_TakesTheLastDecimalNumber(string input, string? weight) =>
