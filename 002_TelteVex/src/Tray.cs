@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Forms;
-using WinFormsApp = System.Windows.Application;
+using WpfApplication = System.Windows.Application;
 
 namespace TelteVex;
 
@@ -51,7 +51,7 @@ public static class Tray
     private static void Dispatch(Action a)
     {
         // Queued asynchronously. If there is no WPF application, the action is dropped silently.
-        WinFormsApp.Current?.Dispatcher.BeginInvoke(a);
+        WpfApplication.Current?.Dispatcher.BeginInvoke(a);
     }
 
     private static void AskQuit()
