@@ -12,9 +12,9 @@ public static class Scale
     private static readonly object Gate = new();
     private static Session? Sess;
     /// <summary>
-    /// LastMg holds the weight times 1000, rounded; Stable counts consecutive equal readings.
+    /// LastGrams holds the weight times 1000, rounded; Stable counts consecutive equal readings.
     /// </summary>
-    private sealed class Session { public required SerialPort Port; public byte[]? Command; public long LastMg; public int Stable; }
+    private sealed class Session { public required SerialPort Port; public byte[]? Command; public long LastGrams; public int Stable; }
 
     /// <summary>Seri portları aygıt açıklamalarıyla JSON olarak listeler.</summary>
     public static string ComList()
@@ -118,10 +118,10 @@ public static class Scale
         // Always runs for the full duration, polling every 20 ms, even after data stops.
         var end = DateTime.UtcNow.AddMilliseconds(ms);
         var acc = new List<byte>();
-        var one = new byte[512];
+        var chunk = new byte[512];
         while (DateTime.UtcNow < end)
         {
-            try { if (p.BytesToRead > 0) { int n = p.Read(one, 0, Math.Min(one.Length, p.BytesToRead)); acc.AddRange(one.Take(n)); } }
+            try { if (p.BytesToRead > 0) { int n = p.Read(chunk, 0, Math.Min(chunk.Length, p.BytesToRead)); acc.AddRange(chunk.Take(n)); } }
             catch (TimeoutException) { }
             Thread.Sleep(20);
         }
@@ -186,11 +186,11 @@ public static class Scale
             if (w is not null)
             {
                 kg = double.Parse(w, CultureInfo.InvariantCulture);
-                var mg = (long)Math.Round(kg.Value * 1000);
-                // stable becomes true on the second equal reading in a row. Because LastMg starts
+                var grams = (long)Math.Round(kg.Value * 1000);
+                // stable becomes true on the second equal reading in a row. Because LastGrams starts
                 // at 0, a first reading of 0.000 already counts as stable.
-                if (mg == s.LastMg) { s.Stable++; stable = s.Stable >= 1; } else s.Stable = 0;
-                s.LastMg = mg;
+                if (grams == s.LastGrams) { s.Stable++; stable = s.Stable >= 1; } else s.Stable = 0;
+                s.LastGrams = grams;
             }
             return JsonSerializer.Serialize(new
             {
