@@ -25,31 +25,31 @@ public static class Program
 
     private static string MakeSerial()
     {
-        var disk = "";
+        var id = "";
         // The 64-bit view is opened explicitly so a 32-bit process reads the same MachineGuid as a
         // 64-bit one.
-        try { using var k = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)!.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"); disk = k?.GetValue("MachineGuid") as string ?? ""; } catch { }
-        if (string.IsNullOrEmpty(disk))
+        try { using var k = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)!.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"); id = k?.GetValue("MachineGuid") as string ?? ""; } catch { }
+        if (string.IsNullOrEmpty(id))
         {
             var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelteVex", "cihaz-seri.txt");
             try
             {
                 // The stored id is read back on every start, so the serial stays fixed once the
                 // file exists.
-                if (File.Exists(path)) disk = File.ReadAllText(path).Trim();
-                if (disk == "")
+                if (File.Exists(path)) id = File.ReadAllText(path).Trim();
+                if (id == "")
                 {
-                    disk = Guid.NewGuid().ToString();
+                    id = Guid.NewGuid().ToString();
                     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                    File.WriteAllText(path, disk);
+                    File.WriteAllText(path, id);
                 }
             }
-            catch { disk = Environment.MachineName; }
+            catch { id = Environment.MachineName; }
         }
         // The fixed prefix makes this hash differ from a plain SHA-256 of the same id. The result
         // is "TP-" plus the first 8 bytes as 16 uppercase hex digits, 19 characters in all.
-        var hex = SHA256.HashData(Encoding.UTF8.GetBytes("prirodex-kasa|" + disk));
-        return "TP-" + Convert.ToHexString(hex, 0, 8);
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes("prirodex-kasa|" + id));
+        return "TP-" + Convert.ToHexString(hash, 0, 8);
     }
 
     public static void Log(string msg)
@@ -130,13 +130,13 @@ public static class Program
                 return (p.ExitCode, "");
             }
             // Okumalar beklemeden önce başlatılır; boru dolup süreç askıda kalmasın
-            var ek = p.StandardError.ReadToEndAsync();
-            var read = p.StandardOutput.ReadToEndAsync();
+            var stderr = p.StandardError.ReadToEndAsync();
+            var stdout = p.StandardOutput.ReadToEndAsync();
             // A timeout returns -1, the same code as a process that exits with -1, and drops any
             // output read so far.
             if (!p.WaitForExit(timeoutMs)) { try { p.Kill(true); } catch { } Log($"{tag}: {timeoutMs / 1000} sn'de bitmedi, durduruldu"); return (-1, ""); }
-            var err = ek.Result.Trim(); if (err.Length > 0) Log(tag + ".err] " + err);
-            return (p.ExitCode, read.Result.Trim());
+            var err = stderr.Result.Trim(); if (err.Length > 0) Log(tag + ".err] " + err);
+            return (p.ExitCode, stdout.Result.Trim());
         }
         catch (Exception e) { Log(tag + " çalıştırılamadı: " + e.Message); return (-1, ""); }
     }
