@@ -47,7 +47,7 @@ public static class Discovery
                 if (Encoding.ASCII.GetString(r.Buffer).Trim() != Ask) continue;
                 // Hangi arayüzden geldiğini OS'den sor (UDP soketi bağlanır, hiçbir paket gönderilmez)
                 var ip = LocalIpFor(r.RemoteEndPoint.Address);
-                var yanit = JsonSerializer.Serialize(new { app = "prirodex-kasa", name = Environment.MachineName, ip, port = 8095, version = Program.Version });
+                var yanit = JsonSerializer.Serialize(new { app = "prirodex-kasa", name = Environment.MachineName, ip, port = Stack.LanPort, version = Program.Version });
                 var bytes = Encoding.UTF8.GetBytes(yanit);
                 await Udp.SendAsync(bytes, bytes.Length, r.RemoteEndPoint);
             }

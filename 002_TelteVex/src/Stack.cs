@@ -134,7 +134,7 @@ public static class Stack
         // At least one worker is required. The LAN server below is optional.
         if (workers.Count == 0) { Program.Fatal("PHP başlatılamadı."); return false; }
         var lan = Program.Spawn(Php, CaArgs().Concat(new[] { "-S", $"0.0.0.0:{LanPort}", "-t", Root, srv }), "php-lan", phpDir, env);
-        if (lan != null) { lock (Owned) Owned.Add(lan); Program.Log("şube sunucusu açıldı (0.0.0.0:8095)"); }
+        if (lan != null) { lock (Owned) Owned.Add(lan); Program.Log($"şube sunucusu açıldı (0.0.0.0:{LanPort})"); }
 
         // init.sys needs the database, so PostgreSQL must be up before it runs.
         if (!StartPostgres()) return false;
@@ -170,8 +170,8 @@ public static class Stack
         // Only the first worker is awaited before the pool on 8090 is started over all of them.
         if (!WaitPort(workers[0], 60)) { Program.Fatal($"Yerel sunucu başlatılamadı (127.0.0.1:{workers[0]})."); return false; }
         if (!PhpPool.Start(AppPort, workers.ToArray())) { Program.Fatal($"Yerel sunucu başlatılamadı (127.0.0.1:{AppPort})."); return false; }
-        if (!WaitPort(AppPort, 60)) { Program.Fatal("Yerel sunucu başlatılamadı (127.0.0.1:8090)."); return false; }
-        Program.Log("8090 hazır");
+        if (!WaitPort(AppPort, 60)) { Program.Fatal($"Yerel sunucu başlatılamadı (127.0.0.1:{AppPort})."); return false; }
+        Program.Log($"{AppPort} hazır");
         StartSyncLoop(phpDir, env);
 
         Discovery.Start();
@@ -185,9 +185,9 @@ public static class Stack
     /// </summary>
     private static void StartSyncLoop(string phpDir, Dictionary<string, string> env)
     {
-        var isys = Path.Combine(Root, "sys", "sync.sys");
-        if (!File.Exists(isys)) { Program.Log("sync.sys yok: arka plan senkronu kapalı (eski paket)"); return; }
-        var args = CaArgs().Append(isys).ToArray();
+        var syncSys = Path.Combine(Root, "sys", "sync.sys");
+        if (!File.Exists(syncSys)) { Program.Log("sync.sys yok: arka plan senkronu kapalı (eski paket)"); return; }
+        var args = CaArgs().Append(syncSys).ToArray();
         Task.Run(async () =>
         {
             await Task.Delay(TimeSpan.FromSeconds(20));
@@ -351,7 +351,7 @@ public static class Stack
         if (!File.Exists(node) || !File.Exists(js)) { Program.Log("UYARI: agent eksik — başlatılmıyor"); return; }
         // Anything already listening on 8631 is taken to be the agent, and no second copy is
         // started.
-        if (Listening(AgentPort)) { Program.Log("PriroDex Agent zaten çalışıyor (8631)"); return; }
+        if (Listening(AgentPort)) { Program.Log($"PriroDex Agent zaten çalışıyor ({AgentPort})"); return; }
         if (Program.Spawn(node, new[] { js }, "agent", dir) != null) Program.Log("PriroDex Agent başlatıldı");
     }
 
@@ -385,7 +385,7 @@ public static class Stack
             return true;
         }
 
-        Program.Log("PostgreSQL başlatılıyor (5437)");
+        Program.Log($"PostgreSQL başlatılıyor ({PgPort})");
         // pg_ctl itself waits up to 90 s. The outer 120 s timeout must stay above that.
         var (sc, _) = Program.Run(ctl,
             new[] { "start", "-D", PgData, "-l", log, "-w", "-t", "90", "-o", $"-p {PgPort} -c listen_addresses=127.0.0.1" },
