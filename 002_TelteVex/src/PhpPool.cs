@@ -64,10 +64,10 @@ public static class PhpPool
             int n;
             try { n = await cs.ReadAsync(first); } catch { return; }
             if (n <= 0) return;
-            int cr = Array.IndexOf(first, (byte)'\n', 0, n);
+            int lf = Array.IndexOf(first, (byte)'\n', 0, n);
             // The logged line stops at the first newline and is cut at 200 characters; with no
             // newline, the first 200 bytes read are used.
-            line = System.Text.Encoding.ASCII.GetString(first, 0, cr > 0 ? Math.Min(cr, 200) : Math.Min(n, 200)).TrimEnd('\r');
+            line = System.Text.Encoding.ASCII.GetString(first, 0, lf > 0 ? Math.Min(lf, 200) : Math.Min(n, 200)).TrimEnd('\r');
             // işçiye bağlanılamazsa bağlantı düşmesin — diğerine geç
             TcpClient? back = null;
             for (int attempt = 0; attempt < Ports.Length && back is null; attempt++)

@@ -77,14 +77,14 @@ public static class Updater
         {
             try
             {
-                var tmpSil = await Download(url, _ => { });
-                if (!Verify(tmpSil, sig)) throw new InvalidOperationException("imza doğrulanamadı");
+                var file = await Download(url, _ => { });
+                if (!Verify(file, sig)) throw new InvalidOperationException("imza doğrulanamadı");
                 // The cashier may have opened the till or started a sale while it downloaded: then
                 // it waits for the next pass, which asks.
                 if (!await Application.Current.Dispatcher.InvokeAsync(() => Shell.IsHidden) || await CartOpen())
                     throw new InvalidOperationException("kasa kullanılıyor, kurulum ertelendi");
                 Program.Log("Güncelleme " + ver + " arka planda doğrulandı, kurulum başlatılıyor (kasa gizli açılacak)");
-                await Application.Current.Dispatcher.InvokeAsync(() => Install(tmpSil, hidden: true));
+                await Application.Current.Dispatcher.InvokeAsync(() => Install(file, hidden: true));
             }
             catch (Exception e)
             {
