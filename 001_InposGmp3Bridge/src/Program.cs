@@ -244,7 +244,7 @@ namespace InposGmp3Bridge
             {
                 // Any exception, including a bad JSON body, comes back as {"ok":false}. A failure
                 // while replying is ignored.
-                try { Reply(ctx, "{\"ok\":false,\"error\":\"" + J(e.Message) + "\"}"); }
+                try { Reply(ctx, "{\"ok\":false,\"error\":\"" + JsonEscape(e.Message) + "\"}"); }
                 catch { }
             }
         }
@@ -263,8 +263,7 @@ namespace InposGmp3Bridge
         // --- Satış akışı ---------------------------------------------------------------
         static Dictionary<string, object> Parse(string json)
         {
-            var d = Json.Deserialize<Dictionary<string, object>>(json) ?? new Dictionary<string, object>();
-            return d;
+            return Json.Deserialize<Dictionary<string, object>>(json) ?? new Dictionary<string, object>();
         }
 
         static string RunSale(string bodyText)
@@ -343,7 +342,7 @@ namespace InposGmp3Bridge
             ulong cihazToplam = 0;
             // The POS total is used only to check the device total. It is never sent to the
             // device.
-            ulong kasaToplam = (ulong)(body.ContainsKey("total") ? Kurus(DecOf(body, "total")) : 0);
+            ulong kasaToplam = body.ContainsKey("total") ? Kurus(DecOf(body, "total")) : 0;
             bool indirimli = false;
             // İlk geçişte indirim kalemin indirim alanına yazılır. Cihaz toplamı
             // kasa toplamını tutmazsa satış iptal edilip ikinci geçişte net tutar
@@ -453,9 +452,9 @@ namespace InposGmp3Bridge
                 try { InposExt.CancelSale(_timeout); } catch { }
                 // Wait up to 10 s for the cancel to settle before starting the sale again. The
                 // do-while always sleeps and polls at least once.
-                var wST2 = System.Diagnostics.Stopwatch.StartNew();
+                var cancelWatch = System.Diagnostics.Stopwatch.StartNew();
                 do { Thread.Sleep(200); stErr = InposExt.EcrState(_timeout, out st); }
-                while (wST2.Elapsed.TotalSeconds < 10 && (stErr != InposExtError.Success || (st != InposEcrState.Idle && st != InposEcrState.SaleCollect)));
+                while (cancelWatch.Elapsed.TotalSeconds < 10 && (stErr != InposExtError.Success || (st != InposEcrState.Idle && st != InposEcrState.SaleCollect)));
                 stErr = InposExt.StartSale(_timeout);
                 if (stErr != InposExtError.Success) return Fail(stErr, "Satış yeniden başlatılamadı");
             }
@@ -619,7 +618,7 @@ namespace InposGmp3Bridge
                 // wait did not time out. Otherwise a receipt may still exist, so the generic error
                 // is returned.
                 if (slipBefore > 0 && first == slipBefore && wstSale.Elapsed.TotalSeconds < 100)
-                { Say("RET: " + immediateFailure + " (fiş kesilmedi, sayaç " + first + ")"); return "{\"ok\":false,\"no_receipt\":true,\"error\":\"" + J(immediateFailure) + "\"}"; }
+                { Say("RET: " + immediateFailure + " (fiş kesilmedi, sayaç " + first + ")"); return "{\"ok\":false,\"no_receipt\":true,\"error\":\"" + JsonEscape(immediateFailure) + "\"}"; }
                 // Passing Success keeps an error code out of the message text.
                 return Fail(InposExtError.Success, immediateFailure);
             }
@@ -663,7 +662,7 @@ namespace InposGmp3Bridge
         // --- yardımcılar ---
         // Kalem 128 baytlık blok olarak doğrudan inposext_add_sale_item'a verilir:
         // birim fiyat (kuruş), adet×1000, indirim oranı, indirim tutarı (kuruş), ad, kısım, birim
-        static Inpos.InposExtError NativeAddSaleItem(Inpos.InposEcrSaleItem it, ref Inpos.InposEcrSaleTotals totals)
+        static InposExtError NativeAddSaleItem(InposEcrSaleItem it, ref InposEcrSaleTotals totals)
         {
             var item = new byte[ItemSize];
             // The layout of the 128-byte block is: price u64 at 0, multiplier u32 at 8, rate at
@@ -679,13 +678,13 @@ namespace InposGmp3Bridge
             Array.Copy(nb, 0, item, OffName, Math.Min(nb.Length, NameLen - 1));
             item[OffSection] = it.section;
             Array.Copy(BitConverter.GetBytes((int)it.unit), 0, item, OffUnit, 4);
-            return (Inpos.InposExtError)inposext_add_sale_item(_timeout, item, ref totals);
+            return (InposExtError)inposext_add_sale_item(_timeout, item, ref totals);
         }
 
         static string RunSections()
         {
             var st = EnsureEcrReady();
-            if (st == Inpos.InposExtError.CommunicationError || st == Inpos.InposExtError.EcrIsNotResponding)
+            if (st == InposExtError.CommunicationError || st == InposExtError.EcrIsNotResponding)
                 return Fail(st, "Yazarkasaya bağlanılamadı");
             LoadSections();
             var list = new List<object>();
@@ -740,18 +739,18 @@ namespace InposGmp3Bridge
             return err;
         }
 
-        static string Fail(Inpos.InposExtError e, string what)
+        static string Fail(InposExtError e, string what)
         {
             string ayrinti = "";
             try
             {
-                ayrinti = ", ayrıntı:" + Inpos.InposExt.ErrorDetail();
+                ayrinti = ", ayrıntı:" + InposExt.ErrorDetail();
             }
             catch { }
             Say("HATA: " + what + " — " + e + " (kod " + (int)e + ")" + ayrinti);
             // The message is escaped for backslash and quote only, since it is placed into
             // hand-built JSON.
-            return "{\"ok\":false,\"error\":\"" + J(what + (e == Inpos.InposExtError.Success ? "" : " (" + e + ")")) + "\"}";
+            return "{\"ok\":false,\"error\":\"" + JsonEscape(what + (e == InposExtError.Success ? "" : " (" + e + ")")) + "\"}";
         }
 
         static void Say(string s)
@@ -759,7 +758,7 @@ namespace InposGmp3Bridge
             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + s);
         }
 
-        static string J(string s)
+        static string JsonEscape(string s)
         {
             return (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
@@ -777,7 +776,7 @@ namespace InposGmp3Bridge
             object o;
             // A comma is read as the decimal point, so "12,50" parses as 12.50. Missing or
             // unparseable values give 0.
-            if (d.TryGetValue(k, out o) && o != null) decimal.TryParse(o.ToString().Replace(',', '.'), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out v);
+            if (d.TryGetValue(k, out o) && o != null) decimal.TryParse(o.ToString().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out v);
             return v;
         }
 
